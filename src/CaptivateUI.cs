@@ -459,7 +459,7 @@ namespace DrataVex
 	"{9F1DBD83-12D1-408C-BD4C-6A5EFE4866D1}", // Web Policy Node
 	"{69ABB525-260D-44A8-BA8A-5CA00B5232A8}") // TMG
 	]
-	[ControlClass(typeof(PropertyPageControl))]
+	[ControlClass(typeof(PolicyPropertyPageControl))]
 	[ComVisible(true)]
 	[Guid("6EF4DB49-F98B-4bf9-9971-400DFAF0D2A7"),
 	 TitleAttribute("Captivate")]

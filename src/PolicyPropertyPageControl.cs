@@ -33,7 +33,7 @@ namespace DrataVex
 
 			IFPCPolicyRule policy = ISAParent.isaCurrentObject as IFPCPolicyRule;
 
-			bool isincondrule = policy.Type == FpcPolicyRuleTypes.fpcPolicyRuleWebPublishing;
+			bool isincondrule = policy.Type == FpcPolicyRuleTypes.fpcPolicyWebPublishingRule;
 			// Once-per-session applies only to web publishing rules.
 			OncePerSession.Visible = isincondrule;
 		}
@@ -43,7 +43,7 @@ namespace DrataVex
 			IFPCPolicyRule policy = ISAParent.isaCurrentObject as IFPCPolicyRule;
 			bool warn = false;
 
-			if (policy.Type == FpcPolicyRuleTypes.fpcPolicyRuleAccess)
+			if (policy.Type == FpcPolicyRuleTypes.fpcPolicyAccessRule)
 			{
 				IFPCAccessProperties props = policy.AccessProperties;
 				IFPCRefs protos = props.SpecifiedProtocols;
@@ -72,7 +72,7 @@ namespace DrataVex
 				COMRelease.Release(protos);
 				COMRelease.Release(props);
 			}
-			else if (policy.Type == FpcPolicyRuleTypes.fpcPolicyRuleWebPublishing)
+			else if (policy.Type == FpcPolicyRuleTypes.fpcPolicyWebPublishingRule)
 			{
 				warn = true;
 			}
