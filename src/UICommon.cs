@@ -1,4 +1,6 @@
+using Microsoft.Win32;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Configuration.Install;
 using System.Diagnostics;
@@ -200,7 +202,88 @@ namespace UICommon
 		}
 	}
 
+	/// <summary>Registers each [RegClass] property sheet for the MMC node types it extends, as installutil runs it.</summary>
 	public class InstallUtilSupport : Installer
 	{
+		private static string PropertySheets(string nodeType)
+		{
+			return @"SOFTWARE\Microsoft\MMC\NodeTypes\" + nodeType + @"\Extensions\PropertySheet";
+		}
+
+		private Type[] Sheets()
+		{
+			return ((RegClassAttribute)Attribute.GetCustomAttribute(GetType(), typeof(RegClassAttribute))).Types;
+		}
+
+		private static string Clsid(Type sheet)
+		{
+			return sheet.GUID.ToString("B").ToUpper();
+		}
+
+		private static string[] NodeTypesOf(Type sheet)
+		{
+			return ((ExtendsMMCTypeAttribute)Attribute.GetCustomAttribute(sheet, typeof(ExtendsMMCTypeAttribute))).NodeTypes;
+		}
+
+		private bool uninstalling;
+
+		// Mono's installutil, given /u, calls OnBeforeUninstall, then Install, then OnAfterUninstall.
+		protected override void OnBeforeUninstall(IDictionary savedState)
+		{
+			uninstalling = true;
+			base.OnBeforeUninstall(savedState);
+		}
+
+		public override void Install(IDictionary stateSaver)
+		{
+			if (uninstalling)
+			{
+				Unregister();
+				return;
+			}
+			base.Install(stateSaver);
+			foreach (Type sheet in Sheets())
+			{
+				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + Clsid(sheet) + @"\InprocServer32"))
+				{
+					key.SetValue("", "mscoree.dll");
+					key.SetValue("Class", sheet.FullName);
+					key.SetValue("Assembly", sheet.Assembly.FullName);
+					key.SetValue("CodeBase", sheet.Assembly.CodeBase);
+				}
+				string title = ((TitleAttribute)Attribute.GetCustomAttribute(sheet, typeof(TitleAttribute))).Title;
+				foreach (string node in NodeTypesOf(sheet))
+				{
+					using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PropertySheets(node)))
+					{
+						key.SetValue(Clsid(sheet), title);
+					}
+				}
+			}
+		}
+
+		public override void Uninstall(IDictionary savedState)
+		{
+			base.Uninstall(savedState);
+			Unregister();
+		}
+
+		private void Unregister()
+		{
+			foreach (Type sheet in Sheets())
+			{
+				Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid(sheet), false);
+				foreach (string node in NodeTypesOf(sheet))
+				{
+					using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PropertySheets(node), true))
+					{
+						if (key != null)
+						{
+							key.DeleteValue(Clsid(sheet), false);
+						}
+					}
+				}
+			}
+		}
 	}
 }
