@@ -8,7 +8,6 @@ namespace DrataVex
 {
 	public class PropertyPageControl : ISAUserControl
 	{
-		private System.ComponentModel.Container components = null;
 		private System.Windows.Forms.Label label1;
 		[ParamSetting()]
 		private System.Windows.Forms.TextBox Terms;
@@ -25,18 +24,6 @@ namespace DrataVex
 		}
 
 	#region Component Designer generated code
-
-		protected override void Dispose( bool disposing )
-		{
-			if( disposing )
-			{
-				if(components != null)
-				{
-					components.Dispose();
-				}
-			}
-			base.Dispose( disposing );
-		}
 
 		private void InitializeComponent()
 		{
