@@ -77,9 +77,9 @@ namespace DrataVex
 				warn = true;
 			}
 
-			// The label shows when warn is false, so warn means the rule carries HTTP or HTTPS.
-			// Example: all traffic except HTTP sets true, then false, and the warning appears.
-			AppFilterWarning.Visible = warn == false;
+			// The label shows when enforcement is on and warn is false, so warn means the rule carries
+			// HTTP or HTTPS. Example: all traffic except HTTP sets true, then false, and the warning appears.
+			AppFilterWarning.Visible = EnableTermSign.Checked && warn == false;
 		}
 
 	#region Component Designer generated code
