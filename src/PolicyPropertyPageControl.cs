@@ -33,9 +33,9 @@ namespace DrataVex
 
 			IFPCPolicyRule policy = ISAParent.isaCurrentObject as IFPCPolicyRule;
 
-			bool isincondrule = policy.Type == FpcPolicyRuleTypes.fpcPolicyWebPublishingRule;
+			bool isWebPublishingRule = policy.Type == FpcPolicyRuleTypes.fpcPolicyWebPublishingRule;
 			// Once-per-session applies only to web publishing rules.
-			OncePerSession.Visible = isincondrule;
+			OncePerSession.Visible = isWebPublishingRule;
 		}
 
 		private void EnableTermSign_CheckedChanged(object sender, EventArgs e)
