@@ -48,13 +48,12 @@ namespace DrataVex
 				IFPCAccessProperties props = policy.AccessProperties;
 				IFPCRefs protos = props.SpecifiedProtocols;
 
-				foreach (FPCRef oref in protos)
+				foreach (FPCRef protocol in protos)
 				{
-					IFPCRef protocol = oref as IFPCRef;
 					if (protocol.Name == "HTTP" || protocol.Name == "HTTPS")
 						warn = true;
 					// Each enumerated reference is released inside the loop.
-					COMRelease.Release(oref);
+					COMRelease.Release(protocol);
 				}
 
 				switch (props.ProtocolSelectionMethod)
