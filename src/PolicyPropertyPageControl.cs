@@ -18,7 +18,7 @@ namespace DrataVex
 		protected override string SettingsGuid
         {
 			get {
-                return "{B13F7DC9-B7A7-4b39-BB50-06FA083DA465}";
+                return globals.SettingsGuid;
 			}
 		}
 
